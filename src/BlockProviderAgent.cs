@@ -201,8 +201,8 @@ public class BlockProviderAgent : Agent
         bool setCompletedSuccessfully = false; // Flag to track if the set was fully completed
 
         // The dock starts with three blocks and each pass asks the player for one placement, so a
-        // cap of 5 leaves two spare passes; reaching it counts as a failure and costs 1.5 times
-        // the game-over penalty.
+        // cap of 5 leaves two spare passes; reaching it with blocks left counts as a failure and
+        // costs 1.5 times the game-over penalty.
         while (gridManager.currentBlocks.Count > 0 && loopCounter < 5)
         {
             loopCounter++;
@@ -238,7 +238,7 @@ public class BlockProviderAgent : Agent
         }
 
         // --- Check Outcome After Player Attempts to Clear the Set ---
-        if (loopCounter >= 5) { // Safety break triggered
+        if (loopCounter >= 5 && gridManager.currentBlocks.Count > 0) { // Safety break triggered
              Debug.LogError($"[Simulate Set END] Safety Loop Break triggered! Ran {loopCounter}/{5} loops. Dock Count: {gridManager.currentBlocks.Count}. Ending episode.");
              AddReward(gameOverPenalty * 1.5f);
              isSimulationRunning = false; // Release lock
