@@ -263,13 +263,12 @@ public class BlockProviderAgent : Agent
             // cleared.
             float reward = survivalRewardPerSet;
             int totalLinesActuallyClearedThisSet = 0;
-            foreach(int L_val in currentSetLinesCleared) // L_val represents lines cleared in one player turn
+            foreach(int linesThisTurn in currentSetLinesCleared)
             {
                 // Quadratic per turn
-                float rewardForThisTurn = L_val * L_val * lineClearRewardMultiplier;
-                reward += rewardForThisTurn;
+                reward += linesThisTurn * linesThisTurn * lineClearRewardMultiplier;
 
-                totalLinesActuallyClearedThisSet += L_val;
+                totalLinesActuallyClearedThisSet += linesThisTurn;
             }
 
             AddReward(reward);
