@@ -206,7 +206,7 @@ public class BlockProviderAgent : Agent
         while (gridManager.currentBlocks.Count > 0 && loopCounter < 5)
         {
             loopCounter++;
-            Debug.Log($"[Simulate Set LOOP {loopCounter}/{5}] Current Dock Count: {gridManager.currentBlocks.Count}");
+            Debug.Log($"[Simulate Set LOOP {loopCounter}/5] Current Dock Count: {gridManager.currentBlocks.Count}");
 
             // This check runs before each turn, so a set that leaves the player unable to place
             // any remaining block ends the episode with the standard game-over penalty.
@@ -239,7 +239,7 @@ public class BlockProviderAgent : Agent
 
         // --- Check Outcome After Player Attempts to Clear the Set ---
         if (loopCounter >= 5 && gridManager.currentBlocks.Count > 0) { // Safety break triggered
-             Debug.LogError($"[Simulate Set END] Safety Loop Break triggered! Ran {loopCounter}/{5} loops. Dock Count: {gridManager.currentBlocks.Count}. Ending episode.");
+             Debug.LogError($"[Simulate Set END] Safety Loop Break triggered! Ran {loopCounter}/5 loops. Dock Count: {gridManager.currentBlocks.Count}. Ending episode.");
              AddReward(gameOverPenalty * 1.5f);
              isSimulationRunning = false; // Release lock
              EndEpisode();
